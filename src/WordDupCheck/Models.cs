@@ -1,0 +1,8 @@
+namespace WordDupCheck;
+
+public enum CompareMode
+{
+    Pairwise,
+    OneToMany,
+    SingleDocument
+}
