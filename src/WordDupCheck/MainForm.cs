@@ -119,8 +119,10 @@ namespace WordDupCheck
             btnHelp.Click += (_, _) => ShowHelp();
             var btnAbout = MakeSecondaryButton("关于软件", 924, 102, 100);
             btnAbout.Click += (_, _) => ShowAbout();
+            var btnConvertDoc = MakeSecondaryButton("DOC转DOCX", 1034, 102, 110);
+            btnConvertDoc.Click += (_, _) => ConvertDocFiles();
 
-            options.Controls.AddRange(new Control[] { btnAdd, btnClear, btnRun, btnExport, btnDetails, btnWord, btnExcel, btnCombined, btnImageCheck, btnWordInfo, labelWhite, txtWhiteList, btnHelp, btnAbout });
+            options.Controls.AddRange(new Control[] { btnAdd, btnClear, btnRun, btnExport, btnDetails, btnWord, btnExcel, btnCombined, btnImageCheck, btnWordInfo, labelWhite, txtWhiteList, btnHelp, btnAbout, btnConvertDoc });
 
             gridFiles = new DataGridView { Dock = DockStyle.Fill, AllowUserToAddRows = false, ReadOnly = true, SelectionMode = DataGridViewSelectionMode.FullRowSelect, BackgroundColor = Color.White, BorderStyle = BorderStyle.None, RowHeadersVisible = false, AutoSizeColumnsMode = DataGridViewAutoSizeColumnsMode.Fill };
             StyleGrid(gridFiles);

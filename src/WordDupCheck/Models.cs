@@ -2,7 +2,7 @@ namespace WordDupCheck;
 
 public enum CompareMode
 {
-    Pairwise,
+    PairWise,
     OneToMany,
-    SingleDocument
+    SelfCheck
 }

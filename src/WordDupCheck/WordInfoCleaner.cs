@@ -159,7 +159,7 @@ public static class WordInfoCleaner
 
         try
         {
-            var deleted = body.Descendants<Deleted>().ToList();
+            var deleted = body.Descendants<DeletedRun>().ToList();
             result.RemovedRevisions += deleted.Count;
 
             foreach (var del in deleted)
@@ -167,7 +167,7 @@ public static class WordInfoCleaner
                 del.Remove();
             }
 
-            var inserted = body.Descendants<Inserted>().ToList();
+            var inserted = body.Descendants<InsertedRun>().ToList();
             result.RemovedRevisions += inserted.Count;
 
             foreach (var ins in inserted)
