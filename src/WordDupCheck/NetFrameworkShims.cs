@@ -13,7 +13,7 @@ namespace WordDupCheck
         }
     }
 
-    internal static class NetFrameworkShims
+    internal static class TextBoxShims
     {
         private static readonly ToolTip PlaceholderHints = new();
 
@@ -26,7 +26,10 @@ namespace WordDupCheck
                 set => PlaceholderHints.SetToolTip(box, value);
             }
         }
+    }
 
+    internal static class StringShims
+    {
         extension(string text)
         {
             public string Replace(string oldValue, string? newValue, StringComparison comparison)
