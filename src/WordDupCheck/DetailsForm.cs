@@ -44,16 +44,8 @@ namespace WordDupCheck
                 RowHeadersVisible = false,
                 AutoSizeColumnsMode = DataGridViewAutoSizeColumnsMode.Fill
             };
-            grid.EnableHeadersVisualStyles = false;
-            grid.ColumnHeadersDefaultCellStyle.BackColor = Color.FromArgb(250, 250, 252);
-            grid.ColumnHeadersDefaultCellStyle.ForeColor = Color.FromArgb(28, 28, 30);
-            grid.ColumnHeadersDefaultCellStyle.Font = new Font("Segoe UI Semibold", 10F, FontStyle.Bold);
-            grid.ColumnHeadersHeight = 34;
-            grid.DefaultCellStyle.SelectionBackColor = Color.FromArgb(230, 240, 255);
-            grid.DefaultCellStyle.SelectionForeColor = Color.FromArgb(28, 28, 30);
-            grid.DefaultCellStyle.ForeColor = Color.FromArgb(44, 44, 46);
+            MainForm.StyleGrid(grid);
             grid.DefaultCellStyle.WrapMode = DataGridViewTriState.True;
-            grid.GridColor = Color.FromArgb(229, 229, 234);
             grid.Columns.Add("Index", "序号");
             grid.Columns.Add("AStart", "A位置");
             grid.Columns.Add("BStart", "B位置");
@@ -71,11 +63,9 @@ namespace WordDupCheck
             }
             root.Controls.Add(grid, 0, 1);
 
-            var btnClose = new Button { Text = "关闭", Width = 100, Height = 34, Anchor = AnchorStyles.Right, DialogResult = DialogResult.OK };
-            btnClose.FlatStyle = FlatStyle.Flat;
-            btnClose.BackColor = Color.FromArgb(0, 122, 255);
-            btnClose.ForeColor = Color.White;
-            btnClose.FlatAppearance.BorderSize = 0;
+            var btnClose = MainForm.MakePrimaryButton("关闭", 0, 0, 100);
+            btnClose.Anchor = AnchorStyles.Right;
+            btnClose.DialogResult = DialogResult.OK;
             root.Controls.Add(btnClose, 0, 2);
             AcceptButton = btnClose;
             CancelButton = btnClose;

@@ -51,21 +51,21 @@ namespace WordDupCheck
             var options = new Panel { Dock = DockStyle.Fill, BackColor = Color.White, Padding = new Padding(16) };
             root.Controls.Add(options, 0, 0);
 
-            var btnAdd = MakeButton("添加文件", 10, 10, 100, true);
+            var btnAdd = MainForm.MakePrimaryButton("添加文件", 10, 10, 100);
             btnAdd.Click += (_, _) => AddFiles();
-            var btnClear = MakeButton("清空列表", 120, 10, 100, false);
+            var btnClear = MainForm.MakeSecondaryButton("清空列表", 120, 10, 100);
             btnClear.Click += (_, _) => ClearFiles();
             var lblThreshold = new Label { Text = "相似度阈值(%)：", Left = 232, Top = 17, Width = 112 };
             numThreshold = new NumericUpDown { Left = 346, Top = 13, Width = 64, Minimum = 50, Maximum = 100, Value = 82 };
             chkPreciseWordPage = new CheckBox { Text = "精确页码（需 Microsoft Word）", Left = 424, Top = 14, Width = 240 };
-            btnStart = MakeButton("开始图片查重", 676, 10, 120, true);
+            btnStart = MainForm.MakePrimaryButton("开始图片查重", 676, 10, 120);
             btnStart.Click += async (_, _) => await StartCheckAsync();
-            btnStop = MakeButton("终止", 806, 10, 80, false);
+            btnStop = MainForm.MakeSecondaryButton("终止", 806, 10, 80);
             btnStop.Enabled = false;
             btnStop.Click += (_, _) => _cts?.Cancel();
-            var btnMark = MakeButton("生成图片标记副本", 896, 10, 150, false);
+            var btnMark = MainForm.MakeSecondaryButton("生成图片标记副本", 896, 10, 150);
             btnMark.Click += (_, _) => CreateMarkedCopies();
-            var btnExport = MakeButton("导出图片报告", 1056, 10, 130, false);
+            var btnExport = MainForm.MakeSecondaryButton("导出图片报告", 1056, 10, 130);
             btnExport.Click += (_, _) => ExportReport();
             progress = new ProgressBar { Left = 10, Top = 56, Width = 420, Height = 22, Minimum = 0, Maximum = 100 };
             lblStatus = new Label { Left = 444, Top = 58, Width = 760, Height = 24, ForeColor = Color.DimGray, Text = "请添加至少 2 个 doc/docx 文档后开始图片查重。" };
@@ -100,28 +100,10 @@ namespace WordDupCheck
             root.Controls.Add(details, 0, 3);
         }
 
-        private static Button MakeButton(string text, int left, int top, int width, bool primary)
-        {
-            var btn = new Button { Text = text, Left = left, Top = top, Width = width, Height = 34, FlatStyle = FlatStyle.Flat };
-            btn.BackColor = primary ? Color.FromArgb(0, 122, 255) : Color.FromArgb(242, 242, 247);
-            btn.ForeColor = primary ? Color.White : Color.FromArgb(28, 28, 30);
-            btn.FlatAppearance.BorderColor = Color.FromArgb(229, 229, 234);
-            btn.FlatAppearance.BorderSize = primary ? 0 : 1;
-            return btn;
-        }
-
         private static DataGridView MakeGrid()
         {
             var grid = new DataGridView { Dock = DockStyle.Fill, AllowUserToAddRows = false, ReadOnly = true, MultiSelect = false, SelectionMode = DataGridViewSelectionMode.FullRowSelect, BackgroundColor = Color.White, BorderStyle = BorderStyle.None, RowHeadersVisible = false, AutoSizeColumnsMode = DataGridViewAutoSizeColumnsMode.Fill };
-            grid.EnableHeadersVisualStyles = false;
-            grid.ColumnHeadersDefaultCellStyle.BackColor = Color.FromArgb(250, 250, 252);
-            grid.ColumnHeadersDefaultCellStyle.ForeColor = Color.FromArgb(28, 28, 30);
-            grid.ColumnHeadersDefaultCellStyle.Font = new Font("Segoe UI Semibold", 10F, FontStyle.Bold);
-            grid.ColumnHeadersHeight = 34;
-            grid.DefaultCellStyle.SelectionBackColor = Color.FromArgb(230, 240, 255);
-            grid.DefaultCellStyle.SelectionForeColor = Color.FromArgb(28, 28, 30);
-            grid.DefaultCellStyle.ForeColor = Color.FromArgb(44, 44, 46);
-            grid.GridColor = Color.FromArgb(229, 229, 234);
+            MainForm.StyleGrid(grid);
             return grid;
         }
 

@@ -147,7 +147,7 @@ namespace WordDupCheck
             root.Controls.Add(txtLog, 0, 4);
         }
 
-        private Button MakePrimaryButton(string text, int left, int top, int width)
+        internal static Button MakePrimaryButton(string text, int left, int top, int width)
         {
             var btn = new Button { Text = text, Left = left, Top = top, Width = width, Height = 34 };
             btn.FlatStyle = FlatStyle.Flat;
@@ -157,7 +157,7 @@ namespace WordDupCheck
             return btn;
         }
 
-        private Button MakeSecondaryButton(string text, int left, int top, int width)
+        internal static Button MakeSecondaryButton(string text, int left, int top, int width)
         {
             var btn = new Button { Text = text, Left = left, Top = top, Width = width, Height = 34 };
             btn.FlatStyle = FlatStyle.Flat;
@@ -168,7 +168,7 @@ namespace WordDupCheck
             return btn;
         }
 
-        private void StyleGrid(DataGridView grid)
+        internal static void StyleGrid(DataGridView grid)
         {
             grid.EnableHeadersVisualStyles = false;
             grid.ColumnHeadersDefaultCellStyle.BackColor = Color.FromArgb(250, 250, 252);
