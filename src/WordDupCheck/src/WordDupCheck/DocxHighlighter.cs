@@ -21,14 +21,14 @@ public static class DocxHighlighter
             // 与 DocxTextReader 相同的原文：段落之间用换行分隔；记下每个字符来自哪个文字元素。
             var raw = new System.Text.StringBuilder();
             var owners = new List<(Text Text, int Offset)?>();
-            foreach (var texts in paragraphs)
+            for (int p = 0; p < paragraphs.Count; p++)
             {
-                if (raw.Length > 0)
+                if (p > 0)
                 {
                     raw.Append('\n');
                     owners.Add(null);
                 }
-                foreach (var t in texts)
+                foreach (var t in paragraphs[p])
                 {
                     for (int i = 0; i < t.Text.Length; i++) owners.Add((t, i));
                     raw.Append(t.Text);
