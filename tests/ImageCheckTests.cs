@@ -48,6 +48,27 @@ public class ImageCheckTests
     }
 
     [Fact]
+    public void MarkedCopies_KeepTheTiffFormat_AndSameNamedDocumentsGetTheirOwnCopy()
+    {
+        using var docs = new TestDocs { PictureType = (ImagePartType.Tiff, System.Drawing.Imaging.ImageFormat.Tiff) };
+        Directory.CreateDirectory(Path.Combine(docs.Folder, "乙"));
+        string a = docs.Pictures("扫描件.docx", ("甲扫描", 1)), b = docs.Pictures(Path.Combine("乙", "扫描件.docx"), ("乙扫描", 1));
+        var results = DocumentImageChecker.CompareExtractedImages(DocumentImageChecker.ExtractImages(a).Concat(DocumentImageChecker.ExtractImages(b)).ToList());
+
+        var outputs = DocumentImageChecker.CreateMarkedCopies(new[] { a, b }, results, Path.Combine(docs.Folder, "marked"));
+
+        Assert.Equal(new[] { "扫描件_图片标记副本.docx", "扫描件_图片标记副本_1.docx" }, outputs.Select(o => Path.GetFileName(o.OutputPath)));
+        foreach (var output in outputs)
+        {
+            Assert.Equal(1, output.MarkedImageCount);
+            using var doc = WordprocessingDocument.Open(output.OutputPath, false);
+            using var stream = doc.MainDocumentPart!.ImageParts.Single().GetStream();
+            using var image = System.Drawing.Image.FromStream(stream);
+            Assert.Equal(System.Drawing.Imaging.ImageFormat.Tiff.Guid, image.RawFormat.Guid);
+        }
+    }
+
+    [Fact]
     public void Reports_ListThePair_AndTheCombinedReportTakesItFromTheSession()
     {
         using var docs = new TestDocs();

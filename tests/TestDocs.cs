@@ -16,15 +16,18 @@ public sealed class TestDocs : IDisposable
     public string Text(string name, params string[] paragraphs) =>
         Create(name, (main, body) => body.Append(paragraphs.Select(p => new Paragraph(new Run(new Text(p) { Space = DocumentFormat.OpenXml.SpaceProcessingModeValues.Preserve })))));
 
-    /// <summary>One paragraph a picture: its caption, the picture (Png(variant)), then a page break.</summary>
+    /// <summary>The part type and image format that Pictures stores its pictures in.</summary>
+    public (PartTypeInfo Part, ImageFormat Format) PictureType { get; set; } = (ImagePartType.Png, ImageFormat.Png);
+
+    /// <summary>One paragraph a picture: its caption, the picture (Picture(variant)), then a page break.</summary>
     public string Pictures(string name, params (string Caption, int Variant)[] pictures) =>
         Create(name, (main, body) =>
         {
             int id = 1;
             foreach (var (caption, variant) in pictures)
             {
-                var part = main.AddImagePart(ImagePartType.Png);
-                using (var ms = new MemoryStream(Png(variant))) part.FeedData(ms);
+                var part = main.AddImagePart(PictureType.Part);
+                using (var ms = new MemoryStream(Picture(variant, PictureType.Format))) part.FeedData(ms);
                 body.Append(new Paragraph(new Run(new Text(caption)), new Run(new Drawing(InlineXml(main.GetIdOfPart(part), id++))),
                     new Run(new Break { Type = BreakValues.Page })));
             }
@@ -42,7 +45,7 @@ public sealed class TestDocs : IDisposable
     }
 
     /// <summary>0: red left half, 1: blue top half, 2: green bottom-right quarter, on white.</summary>
-    public static byte[] Png(int variant)
+    public static byte[] Picture(int variant, ImageFormat format)
     {
         using var bmp = new Bitmap(64, 64);
         using (var g = Graphics.FromImage(bmp))
@@ -58,7 +61,7 @@ public sealed class TestDocs : IDisposable
             g.FillRectangle(brush, rect);
         }
         using var ms = new MemoryStream();
-        bmp.Save(ms, ImageFormat.Png);
+        bmp.Save(ms, format);
         return ms.ToArray();
     }
 

@@ -260,6 +260,10 @@ namespace WordDupCheck
                 string workDocx = WordFileConverter.EnsureDocxCopy(doc);
                 string name = Path.GetFileNameWithoutExtension(doc);
                 string output = Path.Combine(outputFolder, name + "_图片标记副本.docx");
+                for (int suffix = 1; outputs.Any(o => string.Equals(o.OutputPath, output, StringComparison.OrdinalIgnoreCase)); suffix++)
+                {
+                    output = Path.Combine(outputFolder, $"{name}_图片标记副本_{suffix}.docx");
+                }
                 File.Copy(workDocx, output, true);
 
                 int count = 0;
@@ -385,6 +389,16 @@ namespace WordDupCheck
             {
                 bmp.Save(output, ImageFormat.Bmp);
                 return;
+            }
+            if (contentType.Contains("tif"))
+            {
+                bmp.Save(output, ImageFormat.Tiff);
+                return;
+            }
+            if (!contentType.Contains("jpeg") && !contentType.Contains("jpg"))
+            {
+                // EMF/WMF 等格式无法按原格式写回，保留原图，不写入与部件类型不符的数据。
+                throw new NotSupportedException("无法按原格式写回标记图片：" + contentType);
             }
             var codec = ImageCodecInfo.GetImageEncoders().FirstOrDefault(c => c.FormatID == ImageFormat.Jpeg.Guid);
             if (codec is not null)
