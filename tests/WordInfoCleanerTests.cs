@@ -31,9 +31,9 @@ public class WordInfoCleanerTests
         var result = WordInfoCleaner.CleanDocx(source);
 
         Assert.Equal(Path.Combine(docs.Folder, "合同_信息清理版.docx"), result.OutputFile);
-        Assert.Equal(2, result.RemovedComments);
+        Assert.Equal(1, result.RemovedComments);
         Assert.Equal(2, result.RemovedRevisions);
-        Assert.Contains("清理批注 2 处，修订 2 处", result.Message);
+        Assert.Contains("清理批注 1 处，修订 2 处", result.Message);
         using (var cleaned = WordprocessingDocument.Open(result.OutputFile, false))
         {
             var body = cleaned.MainDocumentPart!.Document.Body!;

@@ -144,7 +144,8 @@ public static class WordInfoCleaner
             foreach (var x in refs)
                 x.Remove();
 
-            result.RemovedComments += refs.Count;
+            // 批注部件已计数时，正文中的引用是同一批注，不再重复计数。
+            result.RemovedComments = Math.Max(result.RemovedComments, refs.Count);
         }
         catch
         {
