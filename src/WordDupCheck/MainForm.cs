@@ -24,6 +24,9 @@ namespace WordDupCheck
         private RadioButton rbSingle = null!;
         private TextBox txtWhiteList = null!;
         private CheckBox chkCreateHighlight = null!;
+        private Button btnAdd = null!;
+        private Button btnClear = null!;
+        private Button btnRun = null!;
         private readonly List<string> _files = new();
         private readonly List<CompareResult> _results = new();
         private readonly Dictionary<string, string> _highlightOutputs = new(StringComparer.OrdinalIgnoreCase);
@@ -93,11 +96,11 @@ namespace WordDupCheck
             options.Controls.AddRange(new Control[] { rbPairwise, rbOneToMany, rbSingle, chkIgnoreCase, chkIgnorePunctuation, chkIgnoreWhitespace, chkIgnoreNumbers, chkCreateHighlight, lblLen, numMinLen });
 
             int y = 56;
-            var btnAdd = MakePrimaryButton("添加文件", 10, y, 100);
+            btnAdd = MakePrimaryButton("添加文件", 10, y, 100);
             btnAdd.Click += (_, _) => AddFiles();
-            var btnClear = MakeSecondaryButton("清空列表", 120, y, 100);
+            btnClear = MakeSecondaryButton("清空列表", 120, y, 100);
             btnClear.Click += (_, _) => ClearFiles();
-            var btnRun = MakePrimaryButton("开始查重", 230, y, 110);
+            btnRun = MakePrimaryButton("开始查重", 230, y, 110);
             btnRun.Click += async (_, _) => await StartCompareAsync();
             var btnExport = MakeSecondaryButton("导出报告 CSV", 350, y, 118);
             btnExport.Click += (_, _) => ExportReport();
@@ -300,6 +303,7 @@ namespace WordDupCheck
             }
 
             Log("开始读取文档并查重，请稍候...");
+            btnAdd.Enabled = btnClear.Enabled = btnRun.Enabled = false;
             try
             {
                 var docs = await Task.Run(() => _files.Select(f => DocxTextReader.Read(f, options)).ToList());
@@ -334,6 +338,10 @@ namespace WordDupCheck
             {
                 Log("错误：" + ex.Message);
                 MessageBox.Show(ex.Message, "查重失败", MessageBoxButtons.OK, MessageBoxIcon.Error);
+            }
+            finally
+            {
+                btnAdd.Enabled = btnClear.Enabled = btnRun.Enabled = true;
             }
         }
 
@@ -490,7 +498,7 @@ namespace WordDupCheck
                 return;
             }
 
-            int idx = gridResults.SelectedRows[0].Index;
+            int idx = Convert.ToInt32(gridResults.SelectedRows[0].Cells[0].Value) - 1;
             if (idx < 0 || idx >= _results.Count)
             {
                 MessageBox.Show("请选择有效的查重结果。");
@@ -669,6 +677,11 @@ namespace WordDupCheck
 
         private void Log(string message)
         {
+            if (InvokeRequired)
+            {
+                BeginInvoke(new Action(() => Log(message)));
+                return;
+            }
             txtLog.AppendText($"[{DateTime.Now:HH:mm:ss}] {message}{Environment.NewLine}");
         }
     }
