@@ -285,17 +285,17 @@ namespace WordDupCheck
             gridResults.Rows.Clear();
             foreach (var r in _results)
             {
-                gridResults.Rows.Add(Path.GetFileName(r.ADocument), r.AImageIndex, r.ALocationDisplay, r.ALayoutType, r.AVisibility,
+                int row = gridResults.Rows.Add(Path.GetFileName(r.ADocument), r.AImageIndex, r.ALocationDisplay, r.ALayoutType, r.AVisibility,
                     Path.GetFileName(r.BDocument), r.BImageIndex, r.BLocationDisplay, r.BLayoutType, r.BVisibility,
                     r.FinalSimilarity.ToString("P1"), r.Conclusion);
+                gridResults.Rows[row].Tag = r;
             }
             ShowSelectedPair();
         }
 
         private void ShowSelectedPair()
         {
-            int idx = gridResults.SelectedRows.Count == 0 ? -1 : gridResults.SelectedRows[0].Index;
-            var r = idx >= 0 && idx < _results.Count ? _results[idx] : null;
+            var r = gridResults.SelectedRows.Count == 0 ? null : gridResults.SelectedRows[0].Tag as DocumentImageDuplicateResult;
             ShowImage(picA, lblA, r?.ADocument, r?.AImageIndex ?? 0);
             ShowImage(picB, lblB, r?.BDocument, r?.BImageIndex ?? 0);
         }
