@@ -6,7 +6,7 @@ namespace WordDupCheck;
 
 public static class WordFileConverter
 {
-    private const int WdFormatXmlDocument = 16; // docx
+    private const int WdFormatDocumentDefault = 16; // docx
 
     public static string EnsureDocxCopy(string filePath, Action<string>? log = null)
     {
@@ -65,13 +65,13 @@ public static class WordFileConverter
             wordApplication!.Visible = false;
             wordApplication!.DisplayAlerts = 0;
 
-            object remain = sourceFile;
+            object fileName = sourceFile;
             object readOnly = true;
             object visible = false;
-            document = wordApplication!.Documents.Open(ref remain, ReadOnly: ref readOnly, Visible: ref visible);
+            document = wordApplication!.Documents.Open(ref fileName, ReadOnly: ref readOnly, Visible: ref visible);
 
             object target = outputPath;
-            object format = WdFormatXmlDocument;
+            object format = WdFormatDocumentDefault;
             document!.SaveAs2(ref target, ref format);
 
             log?.Invoke(Path.GetFileName(sourceFile) + " 已转换为 " + Path.GetFileName(outputPath));
