@@ -25,16 +25,16 @@ public static class DuplicationEngine
         if (aText.Length < minLen || bText.Length < minLen)
             return result;
 
-        var stats = new Dictionary<string, List<int>>();
+        var windowPositions = new Dictionary<string, List<int>>();
 
         // 为 B 文章建立窗口位置表
         for (int i = 0; i <= bText.Length - minLen; i++)
         {
             var window = bText.Substring(i, minLen);
-            if (!stats.TryGetValue(window, out var positions))
+            if (!windowPositions.TryGetValue(window, out var positions))
             {
                 positions = [];
-                stats[window] = positions;
+                windowPositions[window] = positions;
             }
             positions.Add(i);
         }
@@ -44,7 +44,7 @@ public static class DuplicationEngine
         while (aIdx <= aText.Length - minLen)
         {
             var window = aText.Substring(aIdx, minLen);
-            if (!stats.TryGetValue(window, out var positions))
+            if (!windowPositions.TryGetValue(window, out var positions))
             {
                 aIdx++;
                 continue;
@@ -107,20 +107,20 @@ public static class DuplicationEngine
         if (text.Length < minLen * 2)
             return result;
 
-        var stats = new Dictionary<string, List<int>>();
+        var windowPositions = new Dictionary<string, List<int>>();
         for (int i = 0; i <= text.Length - minLen; i++)
         {
             var window = text.Substring(i, minLen);
-            if (!stats.TryGetValue(window, out var positions))
+            if (!windowPositions.TryGetValue(window, out var positions))
             {
                 positions = [];
-                stats[window] = positions;
+                windowPositions[window] = positions;
             }
             positions.Add(i);
         }
 
         var segments = new List<DuplicateSegment>();
-        foreach (var kv in stats.Where(p => p.Value.Count > 1))
+        foreach (var kv in windowPositions.Where(p => p.Value.Count > 1))
         {
             var positions = kv.Value;
             for (int i = 0; i < positions.Count; i++)
@@ -141,13 +141,13 @@ public static class DuplicationEngine
 
                     if (len >= minLen)
                     {
-                    segments.Add(new DuplicateSegment
-                    {
-                        AStart = aStart,
-                        BStart = bStart,
-                        Length = len,
-                        Text = text.Substring(aStart, len)
-                    });
+                        segments.Add(new DuplicateSegment
+                        {
+                            AStart = aStart,
+                            BStart = bStart,
+                            Length = len,
+                            Text = text.Substring(aStart, len)
+                        });
                     }
                 }
             }
@@ -158,7 +158,7 @@ public static class DuplicationEngine
         result.DuplicateChars = result.Segments.Sum(s => s.Length);
         result.DuplicateRate = result.ALength == 0
             ? 0
-            : (double)result.DuplicateChars * 1 / result.ALength;
+            : (double)result.DuplicateChars / result.ALength;
         return result;
     }
 
@@ -169,9 +169,9 @@ public static class DuplicationEngine
     {
         if (segments.Count == 0) return [];
 
-        var merged = segments.OrderBy(s => s.AStart).ThenByDescending(s => s.Length).ToList();
+        var sorted = segments.OrderBy(s => s.AStart).ThenByDescending(s => s.Length).ToList();
         var result = new List<DuplicateSegment>();
-        foreach (var s in merged)
+        foreach (var s in sorted)
         {
             if (result.Count == 0)
             {
@@ -188,8 +188,7 @@ public static class DuplicationEngine
             {
                 if (sEnd > prevEnd)
                 {
-                    var newLen = sEnd - prev.AStart;
-                    prev.Length = newLen;
+                    prev.Length = sEnd - prev.AStart;
                     var prevText = prev.Text.Length > prevEnd - prev.AStart ? prev.Text[..(prevEnd - prev.AStart)] : prev.Text;
                     var tailStart = prevEnd - s.AStart;
                     prev.Text = tailStart < s.Text.Length ? prevText + s.Text[tailStart..] : prevText;
