@@ -122,13 +122,13 @@ namespace WordDupCheck
             int tNo = 1;
             foreach (var t in textList)
             {
-                string markedPath = "";
+                string highlightPath = "";
                 if (highlightFiles != null)
                 {
-                    if (highlightFiles.TryGetValue(t.AFile, out var p1)) markedPath = p1;
-                    else if (highlightFiles.TryGetValue(t.BFile, out var p2)) markedPath = p2;
+                    if (highlightFiles.TryGetValue(t.AFile, out var aHighlight)) highlightPath = aHighlight;
+                    else if (highlightFiles.TryGetValue(t.BFile, out var bHighlight)) highlightPath = bHighlight;
                 }
-                sb.AppendLine($"<tr><td>{tNo++}</td><td>{Html(t.AFile)}</td><td>{Html(t.BFile)}</td><td>{t.DuplicateChars}</td><td>{Html(t.DuplicateRate.ToString("P2"))}</td><td>{t.SegmentCount}</td><td>{Html(markedPath)}</td></tr>");
+                sb.AppendLine($"<tr><td>{tNo++}</td><td>{Html(t.AFile)}</td><td>{Html(t.BFile)}</td><td>{t.DuplicateChars}</td><td>{Html(t.DuplicateRate.ToString("P2"))}</td><td>{t.SegmentCount}</td><td>{Html(highlightPath)}</td></tr>");
             }
             if (textList.Count == 0) sb.AppendLine("<tr><td colspan='7'>暂无文字查重结果。</td></tr>");
             sb.AppendLine("</table>");
@@ -157,10 +157,10 @@ namespace WordDupCheck
             }
 
             sb.AppendLine("<h2>五、重点重复片段（文字）</h2>");
-            int top1 = 1;
+            int textDetailNo = 1;
             foreach (var pair in textList)
             {
-                sb.AppendLine($"<h3>{top1}. {Html(pair.AFile)} vs {Html(pair.BFile)}</h3>");
+                sb.AppendLine($"<h3>{textDetailNo}. {Html(pair.AFile)} vs {Html(pair.BFile)}</h3>");
                 sb.AppendLine("<table>");
                 sb.AppendLine("<tr><th>序号</th><th>A位置</th><th>B位置</th><th>字数</th><th>重复内容</th></tr>");
                 for (int i = 0; i < pair.Segments.Count; i++)
@@ -170,14 +170,14 @@ namespace WordDupCheck
                 }
                 if (pair.Segments.Count == 0) sb.AppendLine("<tr><td colspan='5'>未发现明显重复片段。</td></tr>");
                 sb.AppendLine("</table>");
-                top1++;
+                textDetailNo++;
             }
 
             sb.AppendLine("<h2>六、重点重复图片（图片）</h2>");
-            int top2 = 1;
+            int imageDetailNo = 1;
             foreach (var x in imageList)
             {
-                sb.AppendLine($"<h3>{top2}. {Html(Path.GetFileName(x.ADocument))} ↔ {Html(Path.GetFileName(x.BDocument))}</h3>");
+                sb.AppendLine($"<h3>{imageDetailNo}. {Html(Path.GetFileName(x.ADocument))} ↔ {Html(Path.GetFileName(x.BDocument))}</h3>");
                 sb.AppendLine("<table>");
                 sb.AppendLine("<tr><th>项目</th><th>A文档</th><th>B文档</th></tr>");
                 sb.AppendLine($"<tr><td>图片序号</td><td>{x.AImageIndex}</td><td>{x.BImageIndex}</td></tr>");
@@ -186,7 +186,7 @@ namespace WordDupCheck
                 sb.AppendLine($"<tr><td>附近文字</td><td>{Html(x.AAnchorText)}</td><td>{Html(x.BAnchorText)}</td></tr>");
                 sb.AppendLine($"<tr><td>判断</td><td colspan='2'>{Html(x.Conclusion)} / 图片重复率 {Html(x.FinalSimilarity.ToString("P1"))}</td></tr>");
                 sb.AppendLine("</table>");
-                top2++;
+                imageDetailNo++;
             }
             if (imageList.Count == 0) sb.AppendLine("<p>暂无重点重复图片记录。</p>");
 

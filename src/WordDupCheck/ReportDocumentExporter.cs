@@ -45,7 +45,7 @@ public static class ReportDocumentExporter
         int i = 1;
         foreach (var r in list)
         {
-            string sample = FindHighlightFile(r, highlightFiles);
+            string highlightName = FindHighlightFile(r, highlightFiles);
             sb.AppendLine("<tr>");
             sb.AppendLine($"<td>{i}</td>");
             sb.AppendLine($"<td>{Html(r.AFile)}</td>");
@@ -55,7 +55,7 @@ public static class ReportDocumentExporter
             sb.AppendLine($"<td>{r.DuplicateChars}</td>");
             sb.AppendLine($"<td class='rate'>{Html(r.DuplicateRate.ToString("P2"))}</td>");
             sb.AppendLine($"<td>{r.SegmentCount}</td>");
-            sb.AppendLine($"<td>{Html(sample)}</td>");
+            sb.AppendLine($"<td>{Html(highlightName)}</td>");
             sb.AppendLine("</tr>");
             i++;
         }
@@ -160,8 +160,8 @@ public static class ReportDocumentExporter
     private static string FindHighlightFile(CompareResult r, IReadOnlyDictionary<string, string>? highlightFiles)
     {
         if (highlightFiles == null || highlightFiles.Count == 0) return "";
-        if (highlightFiles.TryGetValue(r.AFile, out var sample)) return sample;
-        if (highlightFiles.TryGetValue(r.BFile, out sample)) return sample;
+        if (highlightFiles.TryGetValue(r.AFile, out var highlightFile)) return highlightFile;
+        if (highlightFiles.TryGetValue(r.BFile, out highlightFile)) return highlightFile;
         return "";
     }
 
