@@ -267,8 +267,8 @@ namespace WordDupCheck
                 File.Copy(workDocx, output, true);
 
                 int count = 0;
-                using var main = WordprocessingDocument.Open(output, true);
-                var mainPart = main.MainDocumentPart;
+                using var markedDoc = WordprocessingDocument.Open(output, true);
+                var mainPart = markedDoc.MainDocumentPart;
                 if (mainPart is not null)
                 {
                     var images = allImagesByDoc[doc];
@@ -284,8 +284,8 @@ namespace WordDupCheck
                                 byte[] newBytes = TryCreateRedMarkedImage(item.Bytes, item.ContentType);
                                 if (newBytes.Length > 0)
                                 {
-                                    using var output2 = imagePart.GetStream(FileMode.Create, FileAccess.Write);
-                                    output2.Write(newBytes, 0, newBytes.Length);
+                                    using var partStream = imagePart.GetStream(FileMode.Create, FileAccess.Write);
+                                    partStream.Write(newBytes, 0, newBytes.Length);
                                     count++;
                                 }
                             }
