@@ -1,8 +1,4 @@
-using DocumentFormat.OpenXml.Packaging;
-using DocumentFormat.OpenXml.Wordprocessing;
 using System.Globalization;
-using System.IO.Compression;
-using System.Security.Cryptography;
 using System.Text;
 
 namespace WordDupCheck;
@@ -65,8 +61,7 @@ public static class TextNormalizer
             if (options.IgnoreWhitespace && char.IsWhiteSpace(ch)) continue;
             if (options.IgnoreNumbers && char.IsDigit(ch)) continue;
             if (options.IgnorePunctuation && IsPunctuationOrSymbol(ch)) continue;
-            char c = options.IgnoreCase ? char.ToLowerInvariant(ch) : ch;
-            sb.Append(c);
+            sb.Append(options.IgnoreCase ? char.ToLowerInvariant(ch) : ch);
         }
         return sb.ToString();
     }

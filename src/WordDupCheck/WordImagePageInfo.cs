@@ -1,7 +1,3 @@
-using System.IO.Compression;
-using DocumentFormat.OpenXml.Packaging;
-using DocumentFormat.OpenXml.Wordprocessing;
-
 namespace WordDupCheck;
 
 public sealed class WordImagePageInfo
