@@ -7,7 +7,7 @@ namespace WordDupCheck
 {
     public static class ImageCompareSessionCache
     {
-        /// <summary>V2.6.1：本会话最近一次文档图片查重结果。</summary>
+        /// <summary>本会话最近一次文档图片查重结果。</summary>
         public static List<DocumentImageDuplicateResult> LastResults { get; private set; } =
             new List<DocumentImageDuplicateResult>();
         public static List<string> LastFiles { get; private set; } = new List<string>();
